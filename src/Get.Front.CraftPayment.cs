@@ -65,8 +65,8 @@ namespace Get.Front.CraftPayment
             catch (Exception ex3)
             {
                 // Reached when the processor's constructor itself throws; _paymentProcessor is
-                // then still null and this line would throw in turn.
-                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor.PaymentSystemKey, _paymentProcessor.PaymentSystemName, ex3.Message);
+                // then still null, so its key and name are logged empty.
+                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor?.PaymentSystemKey, _paymentProcessor?.PaymentSystemName, ex3.Message);
                 return;
             }
             // Every catch returns, so this line runs only when registration and the notice both
