@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reflection;
 using System.Threading;
+using System.Xml.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
@@ -130,9 +131,9 @@ namespace FrontHost
             foreach (var handler in _chequeHandlers.ToList()) PrintDoc(handler(order.Id).AfterCheque);
         }
 
-        private void PrintDoc(System.Xml.Linq.XElement doc)
+        private void PrintDoc(XElement doc)
         {
-            foreach (var element in doc?.Elements() ?? Enumerable.Empty<System.Xml.Linq.XElement>()) _out.WriteLine(element.Value);
+            foreach (var element in doc?.Elements() ?? Enumerable.Empty<XElement>()) _out.WriteLine(element.Value);
         }
 
         private IDisposable Add<T>(List<T> list, T item)
