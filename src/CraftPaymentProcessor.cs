@@ -243,7 +243,7 @@ namespace Get.Front.CraftPayment
             decimal balance;
             string strBalance = response["return"].deposit.ToString().Trim().Replace('.', ',');
             PluginContext.Log.Info(strBalance);
-            decimal.TryParse(strBalance, out balance);
+            decimal.TryParse(strBalance, NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out balance);
             string owner = string.Format("{0} {1} {2}", response["return"].lname.ToString(), response["return"].fname.ToString(), response["return"].pname.ToString());
             string discount = response["return"].templatesID[0].ToString();
 
@@ -394,19 +394,21 @@ namespace Get.Front.CraftPayment
                 {
                     throw new PaymentActionFailedException(e.Message);
                 }
-                
+
+                if (_userCraftCard == null)
+                {
+                    throw new PaymentActionFailedException("Карта не считана");
+                }
             }
             if (_userCraftCard.PaymentsLimit < sum)
             {
-                GetCardInfo(_userCraftCard.Track);
+                _userCraftCard = GetCardInfo(_userCraftCard.Track);
 
                 if (_userCraftCard.PaymentsLimit < sum)
                 {
                     throw new PaymentActionFailedException(
                         $"На карте недостаточно средств - {_userCraftCard.PaymentsLimit}p");
                 }
-
-                return;
             }
 
             #region Формирование ответа
@@ -451,7 +453,6 @@ namespace Get.Front.CraftPayment
 
             _sqlCon.Open();
             SqlCeCommand sqlCmd = _sqlCon.CreateCommand();
-            _userCraftCard = GetCardInfo(_userCraftCard.Track);
 
             try
             {
@@ -465,7 +466,11 @@ namespace Get.Front.CraftPayment
                 PluginContext.Log.Error(ex.Message);
                 throw new PaymentActionFailedException("Ошибка сохранения документа в базу");
             }
-            _sqlCon.Close();
+            finally
+            {
+                _sqlCon.Close();
+            }
+            _userCraftCard = GetCardInfo(_userCraftCard.Track);
             PluginContext.Log.Info(response.ToString());
         }
 
@@ -481,76 +486,81 @@ namespace Get.Front.CraftPayment
             PluginContext.Log.InfoFormat("Order id  {0}", orderId);
 
             _sqlCon.Open();
-            SqlCeCommand sqlCmd = _sqlCon.CreateCommand();
-
-            string craftDoc;        // Id craft документа, создавшего платеж.
-
             try
             {
-                sqlCmd.CommandText = "Select CraftId from CraftTransactions where iikoId = @iikoId";
-                sqlCmd.Parameters.AddWithValue("@iikoId", transactionId.ToString());
-                PluginContext.Log.Info(sqlCmd.CommandText);
-                craftDoc = sqlCmd.ExecuteScalar().ToString();
-                sqlCmd.CommandText = "craftDoc = '" + craftDoc + "'";
-            }
-            catch (SqlCeException ex)
-            {
-                PluginContext.Log.Error(ex.Message);
-                throw new PaymentActionFailedException("Ошибка чтения документа из базы");
-            }
+                SqlCeCommand sqlCmd = _sqlCon.CreateCommand();
 
-            #region Формирование ответа
-            double timespan = (DateTime.Now - DateTime.MinValue).TotalSeconds;
-            string[] values = { Math.Round(timespan).ToString(CultureInfo.InvariantCulture), craftDoc, _prop.SecretKey };
-            string signature = this.GetHashValue(values);
+                string craftDoc;        // Id craft документа, создавшего платеж.
 
-            string url = $"{_prop.ServerAddr}555/frontend/iiko/5/deleteDepositAdjust?" +
-                                      $"timestamp={values[0]}" +
-                                      $"&documentID={values[1]}" +
-                                      $"&signature={signature}";
-            PluginContext.Log.Info(url);
-
-            var request = (HttpWebRequest)WebRequest.Create(url);
-
-            dynamic response;
-            try
-            {
-                using (var httpWebResponse = (HttpWebResponse)request.GetResponse())
+                try
                 {
-                    var responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
-                    response = JsonConvert.DeserializeObject(responseString);
+                    sqlCmd.CommandText = "Select CraftId from CraftTransactions where iikoId = @iikoId";
+                    sqlCmd.Parameters.AddWithValue("@iikoId", transactionId.ToString());
+                    PluginContext.Log.Info(sqlCmd.CommandText);
+                    craftDoc = sqlCmd.ExecuteScalar()?.ToString() ?? throw new PaymentActionFailedException("Документ оплаты не найден в базе");
+                    sqlCmd.CommandText = "craftDoc = '" + craftDoc + "'";
                 }
-            }
-            catch (Exception e)
-            {
-                PluginContext.Log.ErrorFormat("Ошибка при оформлении возврата - {0}", e.Message);
-                throw new Exception("Плохой ответ от сервера craft - " + e.Message);
-            }
+                catch (SqlCeException ex)
+                {
+                    PluginContext.Log.Error(ex.Message);
+                    throw new PaymentActionFailedException("Ошибка чтения документа из базы");
+                }
 
-            if (response?["return"].code != "0")
-            {
-                PluginContext.Log.ErrorFormat("Ошибка при оформлении возврата: \"{0}\"", response?["return"].desc);
-                throw new Exception(response?["return"].desc.ToString());
-            }
-            PluginContext.Log.InfoFormat("{0}", response["return"].desc);
-            PluginContext.Log.Info(response.ToString());
-            #endregion
+                #region Формирование ответа
+                double timespan = (DateTime.Now - DateTime.MinValue).TotalSeconds;
+                string[] values = { Math.Round(timespan).ToString(CultureInfo.InvariantCulture), craftDoc, _prop.SecretKey };
+                string signature = this.GetHashValue(values);
 
-            #region Удаление строки из базы подтверждения списания
-            try
-            {
-                sqlCmd.CommandText = "delete from CraftTransactions where iikoId = @iikoId";
-                PluginContext.Log.Info(sqlCmd.CommandText);
-                sqlCmd.ExecuteNonQuery();
-            }
-            catch (SqlCeException ex)
-            {
-                PluginContext.Log.Error(ex.Message);
-                throw new PaymentActionFailedException("Ошибка обновления документа в базе");
-            }
+                string url = $"{_prop.ServerAddr}555/frontend/iiko/5/deleteDepositAdjust?" +
+                                          $"timestamp={values[0]}" +
+                                          $"&documentID={values[1]}" +
+                                          $"&signature={signature}";
+                PluginContext.Log.Info(url);
 
-            _sqlCon.Close();
-            #endregion
+                var request = (HttpWebRequest)WebRequest.Create(url);
+
+                dynamic response;
+                try
+                {
+                    using (var httpWebResponse = (HttpWebResponse)request.GetResponse())
+                    {
+                        var responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                        response = JsonConvert.DeserializeObject(responseString);
+                    }
+                }
+                catch (Exception e)
+                {
+                    PluginContext.Log.ErrorFormat("Ошибка при оформлении возврата - {0}", e.Message);
+                    throw new Exception("Плохой ответ от сервера craft - " + e.Message);
+                }
+
+                if (response?["return"].code != "0")
+                {
+                    PluginContext.Log.ErrorFormat("Ошибка при оформлении возврата: \"{0}\"", response?["return"].desc);
+                    throw new Exception(response?["return"].desc.ToString());
+                }
+                PluginContext.Log.InfoFormat("{0}", response["return"].desc);
+                PluginContext.Log.Info(response.ToString());
+                #endregion
+
+                #region Удаление строки из базы подтверждения списания
+                try
+                {
+                    sqlCmd.CommandText = "delete from CraftTransactions where iikoId = @iikoId";
+                    PluginContext.Log.Info(sqlCmd.CommandText);
+                    sqlCmd.ExecuteNonQuery();
+                }
+                catch (SqlCeException ex)
+                {
+                    PluginContext.Log.Error(ex.Message);
+                    throw new PaymentActionFailedException("Ошибка обновления документа в базе");
+                }
+                #endregion
+            }
+            finally
+            {
+                _sqlCon.Close();
+            }
         }
 
         public void ReturnPaymentWithoutOrder(decimal sum, Guid? orderId, Guid paymentTypeId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager)

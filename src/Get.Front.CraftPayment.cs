@@ -87,12 +87,14 @@ namespace Get.Front.CraftPayment
         #region IDisposable
 
         /// <summary>
-        /// Disposes in the order added; neither handler is detached here.
+        /// Disposes in the order added, then detaches both handlers.
         /// </summary>
         public void Dispose()
         {
             // Очищаем подписки
             foreach (var subscription in _subscriptions) subscription.Dispose();
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
         }
 
         #endregion

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlServerCe;
 using System.Globalization;
 using System.IO;
+using System.Threading;
 using FrontHost;
 using Xunit;
 
@@ -14,10 +15,17 @@ namespace Get.Front.CraftPayment.Tests
     public class CraftPaymentTests
     {
         private static readonly string Directory = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly CraftServer.Server Server;
+        private static CraftServer.Server Server;
 
         static CraftPaymentTests()
         {
+            Server = new CraftServer.Server(Path.Combine(Directory, "cards.json"), "secret", 18555);
+        }
+
+        // A restarted server has forgotten its documents and has the cards file's deposits again.
+        private static void RestartServer()
+        {
+            Server.Dispose();
             Server = new CraftServer.Server(Path.Combine(Directory, "cards.json"), "secret", 18555);
         }
 
@@ -102,10 +110,15 @@ namespace Get.Front.CraftPayment.Tests
             Assert.Contains("Платёжная система не зарегистрирована", output.ToString());
         }
 
-        [Fact]
-        public void BalanceCheckShowsGuestDiscountAndBalance()
+        [Theory]
+        [InlineData("ru-RU", "50,00")]
+        [InlineData("en-US", "50.00")]
+        public void BalanceCheckShowsGuestDiscountAndBalance(string culture, string balance)
         {
-            Assert.Contains("[Craft Payment] Найден гость Сидоров Олег Петрович. Без скидки. Баланс счета 50,00", Run("button 1\n1003"));
+            var (host, output, _) = Start();
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+            host.Run(new StringReader("button 1\n1003\nquit"));
+            Assert.Contains("[Craft Payment] Найден гость Сидоров Олег Петрович. Без скидки. Баланс счета " + balance, output.ToString());
         }
 
         [Theory]
@@ -144,10 +157,12 @@ namespace Get.Front.CraftPayment.Tests
             Assert.Contains(Environment.NewLine + "Во время операции произошла ошибка: \"Карта не найдена\"" + Environment.NewLine, output);
         }
 
-        [Fact]
-        public void PaymentAddedWithUnknownCardFails()
+        [Theory]
+        [InlineData("9999", "Карта не найдена")]
+        [InlineData("\n", "Карта не считана")]
+        public void PaymentWithUnknownOrNoCardFails(string input, string message)
         {
-            Assert.Contains("PaymentActionFailedException: Карта не найдена", Run("pay 10\n9999"));
+            Assert.Contains("PaymentActionFailedException: " + message, Run("pay 10\n" + input));
         }
 
         [Fact]
@@ -159,6 +174,29 @@ namespace Get.Front.CraftPayment.Tests
 
             Assert.Equal(before - 150.50m, Deposit("1001"));
             Assert.Equal(1, Rows(database));
+        }
+
+        [Fact]
+        public void PayRereadsCardWhenKnownBalanceIsShort()
+        {
+            var before = Deposit("1002");
+            Run("pay 200\n1002\nbutton 1\n1002\nreturn 1\npay 250\n");
+            Assert.Equal(before - 250, Deposit("1002"));
+        }
+
+        [Fact]
+        public void PayStoresDocumentWhenCardRereadFails()
+        {
+            var (host, _, database) = Start();
+            host.Run(new StringReader("button 1\n1002"));
+            // Without templates the card's re-read after the debit fails.
+            var templates = Server.Cards["1002"]["templatesID"];
+            Server.Cards["1002"].Remove("templatesID");
+            host.Run(new StringReader("pay 10\n"));
+            Server.Cards["1002"]["templatesID"] = templates;
+            host.Run(new StringReader("pay 10\n1002\nquit"));
+
+            Assert.Equal(2, Rows(database));
         }
 
         [Fact]
@@ -189,6 +227,19 @@ namespace Get.Front.CraftPayment.Tests
             Assert.Contains("Оплата 1 отменена", output.ToString());
             Assert.Equal(before, Deposit("1001"));
             Assert.Equal(0, Rows(database));
+        }
+
+        [Fact]
+        public void FailedReturnsKeepLaterPayments()
+        {
+            var (host, output, database) = Start();
+            host.Run(new StringReader("pay 100\n1001\nreturn 1\nreturn 1\npay 50\n1001"));
+            RestartServer();
+            host.Run(new StringReader("return 2\npay 10\n1001\nquit"));
+
+            Assert.Contains("PaymentActionFailedException: Документ оплаты не найден в базе", output.ToString());
+            Assert.Contains("Exception: Документ не найден", output.ToString());
+            Assert.Equal(2, Rows(database));
         }
 
         [Fact]
