@@ -49,24 +49,24 @@ namespace Get.Front.CraftPayment
                  $"\n {nameof(Settings.Default.Disc20PerIds)} => {Settings.Default.Disc20PerIds}");
                 PluginContext.Operations.AddNotificationMessage("CraftPaymentPlugin запустился", "CraftPaymentPlugin", null);
             }
-            catch (LicenseRestrictionException ex1)
+            catch (LicenseRestrictionException ex)
             {
-                PluginContext.Log.Warn(ex1.Message);
+                PluginContext.Log.Warn(ex.Message);
                 return;
             }
-            catch (PaymentSystemRegistrationException ex2)
+            catch (PaymentSystemRegistrationException ex)
             {
                 // _paymentProcessor is set before registration is attempted, so its key and name
                 // can be read here; a failure inside its constructor falls to the general handler
                 // below instead.
-                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor.PaymentSystemKey, _paymentProcessor.PaymentSystemName, ex2.Message);
+                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor.PaymentSystemKey, _paymentProcessor.PaymentSystemName, ex.Message);
                 return;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 // Reached when the processor's constructor itself throws; _paymentProcessor is
                 // then still null, so its key and name are logged empty.
-                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor?.PaymentSystemKey, _paymentProcessor?.PaymentSystemName, ex3.Message);
+                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", _paymentProcessor?.PaymentSystemKey, _paymentProcessor?.PaymentSystemName, ex.Message);
                 return;
             }
             // Every catch returns, so this line runs only when registration and the notice both
