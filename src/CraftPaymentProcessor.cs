@@ -67,7 +67,7 @@ namespace Get.Front.CraftPayment
             _sqlCon.Close();
         }
 
-        private readonly Settings _prop = new Settings();       
+        private readonly Settings _settings = new Settings();
 
         public CraftPaymentProcessor()
         {
@@ -97,31 +97,31 @@ namespace Get.Front.CraftPayment
         {
             PluginContext.Operations.TestPeriodCheck();
 
-            var set = new ExtendedInputDialogSettings()
+            var dialogSettings = new ExtendedInputDialogSettings()
             {
                 EnableCardSlider = true,
                 EnableBarcode = true,
                 TabTitleBarcode = "Номер карты"
             };
 
-            IInputDialogResult track = !_prop.ShowNumbers
+            IInputDialogResult inputResult = !_settings.ShowNumbers
                 ? viewManager.ShowInputDialog("Прокатайте карту", InputDialogTypes.Card)
-                : viewManager.ShowExtendedInputDialog("Введите номер карты", "Введите номер карты или прокатайте карту", set);
+                : viewManager.ShowExtendedInputDialog("Введите номер карты", "Введите номер карты или прокатайте карту", dialogSettings);
 
             string cardTrack = string.Empty;
-            PluginContext.Log.Info($"Input result: {JsonConvert.SerializeObject(track)}");
+            PluginContext.Log.Info($"Input result: {JsonConvert.SerializeObject(inputResult)}");
 
-            switch (track)
+            switch (inputResult)
             {
                 case CardInputDialogResult card:
-                    var st = card.Track2.Trim();
+                    var track2 = card.Track2.Trim();
 
-                    var startIndex = st.IndexOf("[");
-                    var endIndex = st.IndexOf("]");
+                    var startIndex = track2.IndexOf("[");
+                    var endIndex = track2.IndexOf("]");
 
                     if (startIndex >= 0 && endIndex >= 0 && endIndex > startIndex)
                     {
-                        cardTrack = st.Substring(startIndex + 1, endIndex - startIndex - 1);
+                        cardTrack = track2.Substring(startIndex + 1, endIndex - startIndex - 1);
                     }
                     else
                     {
@@ -155,7 +155,7 @@ namespace Get.Front.CraftPayment
                     }
                     break;
                 default:
-                    PluginContext.Log.Warn($"Unsupported input dialog result - {track.GetType()}");
+                    PluginContext.Log.Warn($"Unsupported input dialog result - {inputResult.GetType()}");
                     break;
             }
 
@@ -175,14 +175,14 @@ namespace Get.Front.CraftPayment
             {
                 PluginContext.Operations.AddErrorMessage("Во время операции произошла ошибка: \"" + e.Message + "\"", PaymentSystemName);
 
-                var r = new ReceiptSlip
+                var errorSlip = new ReceiptSlip
                 {
                     Doc = new XElement("doc",
                         new XElement("center", "Во время операции произошла ошибка: \"" + e.Message + "\"")
                     )
                 };
 
-                receiptPrinter.Print(r);
+                receiptPrinter.Print(errorSlip);
                 throw;
             }
         }
@@ -207,10 +207,10 @@ namespace Get.Front.CraftPayment
         {
             #region Получение информации о карте
             string timestamp = Math.Round((DateTime.Now - DateTime.MinValue).TotalSeconds).ToString(CultureInfo.InvariantCulture);
-            string[] values = { timestamp, cardTrack, _prop.SecretKey };
+            string[] values = { timestamp, cardTrack, _settings.SecretKey };
             string signature = this.GetHashValue(values);
 
-            string url = "" + _prop.ServerAddr + "555/frontend/iiko/5/getDepositByCard?" +
+            string url = "" + _settings.ServerAddr + "555/frontend/iiko/5/getDepositByCard?" +
                             $"timestamp={timestamp}" +
                             $"&card={cardTrack}" +
                             $"&signature={signature}";
@@ -247,33 +247,33 @@ namespace Get.Front.CraftPayment
             string owner = string.Format("{0} {1} {2}", response["return"].lname.ToString(), response["return"].fname.ToString(), response["return"].pname.ToString());
             string discount = response["return"].templatesID[0].ToString();
 
-            var Disc5ids = _prop.Disc5PerIds.Split(';');
-            var Disc10ids = _prop.Disc10PerIds.Split(';');
-            var Disc15ids = _prop.Disc15PerIds.Split(';');
-            var Disc20ids = _prop.Disc20PerIds.Split(';');
-            if(Disc5ids.Contains(discount))
+            var disc5Ids = _settings.Disc5PerIds.Split(';');
+            var disc10Ids = _settings.Disc10PerIds.Split(';');
+            var disc15Ids = _settings.Disc15PerIds.Split(';');
+            var disc20Ids = _settings.Disc20PerIds.Split(';');
+            if(disc5Ids.Contains(discount))
             {
                 discount = "Скидка 5%";
             }
-            else if(Disc10ids.Contains(discount))
+            else if(disc10Ids.Contains(discount))
             {
                 discount = "Скидка 10%";
             }
-            else if(Disc15ids.Contains(discount))
+            else if(disc15Ids.Contains(discount))
             {
                 discount = "Скидка 15%";
             }
-            else if(Disc20ids.Contains(discount))
+            else if(disc20Ids.Contains(discount))
             {
                 discount = "Скидка 20%";
             }
             else
             {
                 discount = response["return"].discountID.ToString();
-                discount = Disc5ids.Contains(discount) ? "Скидка 5%"
-                    : Disc10ids.Contains(discount) ? "Скидка 10%"
-                    : Disc15ids.Contains(discount) ? "Скидка 15%"
-                    : Disc20ids.Contains(discount) ? "Скидка 20%"
+                discount = disc5Ids.Contains(discount) ? "Скидка 5%"
+                    : disc10Ids.Contains(discount) ? "Скидка 10%"
+                    : disc15Ids.Contains(discount) ? "Скидка 15%"
+                    : disc20Ids.Contains(discount) ? "Скидка 20%"
                     : "Без скидки";
             }
 
@@ -414,10 +414,10 @@ namespace Get.Front.CraftPayment
             #region Формирование ответа
             string timestamp = Math.Round((DateTime.Now - DateTime.MinValue).TotalSeconds).ToString(CultureInfo.InvariantCulture);
             string sumStr = sum.ToString("-#.##").Replace(',', '.');
-            string[] values = { timestamp, sumStr, _userCraftCard.Track, _prop.SecretKey };
+            string[] values = { timestamp, sumStr, _userCraftCard.Track, _settings.SecretKey };
             string signature = this.GetHashValue(values);
 
-            string url = "" + _prop.ServerAddr + "555/frontend/iiko/5/depositAdjustByCard?" +
+            string url = "" + _settings.ServerAddr + "555/frontend/iiko/5/depositAdjustByCard?" +
                             $"timestamp={timestamp}" +
                             $"&sum={sumStr}" +
                             $"&card={_userCraftCard.Track}" +
@@ -507,11 +507,11 @@ namespace Get.Front.CraftPayment
                 }
 
                 #region Формирование ответа
-                double timespan = (DateTime.Now - DateTime.MinValue).TotalSeconds;
-                string[] values = { Math.Round(timespan).ToString(CultureInfo.InvariantCulture), craftDoc, _prop.SecretKey };
+                double totalSeconds = (DateTime.Now - DateTime.MinValue).TotalSeconds;
+                string[] values = { Math.Round(totalSeconds).ToString(CultureInfo.InvariantCulture), craftDoc, _settings.SecretKey };
                 string signature = this.GetHashValue(values);
 
-                string url = $"{_prop.ServerAddr}555/frontend/iiko/5/deleteDepositAdjust?" +
+                string url = $"{_settings.ServerAddr}555/frontend/iiko/5/deleteDepositAdjust?" +
                                           $"timestamp={values[0]}" +
                                           $"&documentID={values[1]}" +
                                           $"&signature={signature}";
