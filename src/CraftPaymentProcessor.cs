@@ -208,9 +208,9 @@ namespace Get.Front.CraftPayment
             #region Получение информации о карте
             string timestamp = Math.Round((DateTime.Now - DateTime.MinValue).TotalSeconds).ToString(CultureInfo.InvariantCulture);
             string[] values = { timestamp, cardTrack, _settings.SecretKey };
-            string signature = this.GetHashValue(values);
+            string signature = GetHashValue(values);
 
-            string url = "" + _settings.ServerAddr + "555/frontend/iiko/5/getDepositByCard?" +
+            string url = _settings.ServerAddr + "555/frontend/iiko/5/getDepositByCard?" +
                             $"timestamp={timestamp}" +
                             $"&card={cardTrack}" +
                             $"&signature={signature}";
@@ -415,9 +415,9 @@ namespace Get.Front.CraftPayment
             string timestamp = Math.Round((DateTime.Now - DateTime.MinValue).TotalSeconds).ToString(CultureInfo.InvariantCulture);
             string sumStr = sum.ToString("-#.##").Replace(',', '.');
             string[] values = { timestamp, sumStr, _userCraftCard.Track, _settings.SecretKey };
-            string signature = this.GetHashValue(values);
+            string signature = GetHashValue(values);
 
-            string url = "" + _settings.ServerAddr + "555/frontend/iiko/5/depositAdjustByCard?" +
+            string url = _settings.ServerAddr + "555/frontend/iiko/5/depositAdjustByCard?" +
                             $"timestamp={timestamp}" +
                             $"&sum={sumStr}" +
                             $"&card={_userCraftCard.Track}" +
@@ -509,7 +509,7 @@ namespace Get.Front.CraftPayment
                 #region Формирование ответа
                 double totalSeconds = (DateTime.Now - DateTime.MinValue).TotalSeconds;
                 string[] values = { Math.Round(totalSeconds).ToString(CultureInfo.InvariantCulture), craftDoc, _settings.SecretKey };
-                string signature = this.GetHashValue(values);
+                string signature = GetHashValue(values);
 
                 string url = $"{_settings.ServerAddr}555/frontend/iiko/5/deleteDepositAdjust?" +
                                           $"timestamp={values[0]}" +
